@@ -2412,7 +2412,7 @@ namespace TdmsLite
                         request.Count,
                         outputPath,
                         cancellationToken,
-                        validateResult: csv =>
+                        validateBeforeCommit: csv =>
                         {
                             // The stage is set inside the callback so a throw from it is reported
                             // as result-validation.

@@ -35,7 +35,7 @@ internal sealed class PythonMetadataHelperClient
         string pythonExePath,
         string helperScriptPath,
         string tdmsFilePath,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(tdmsFilePath))
         {
