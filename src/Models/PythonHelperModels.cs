@@ -109,14 +109,11 @@ internal sealed class PythonWriteCsvParameters
 }
 
 /// <summary>
-/// Data of a metadata-summary result. Lists stay null when the helper omits them, so the client
-/// can tell a missing list from an empty one.
+/// The helper build and the source file as the helper saw it, sent with every metadata-summary
+/// and quick-preview result.
 /// </summary>
-internal sealed class PythonMetadataSummary
+internal abstract class PythonHelperFileIdentity
 {
-    [JsonPropertyName("metadataSchemaVersion")]
-    public string MetadataSchemaVersion { get; set; } = string.Empty;
-
     [JsonPropertyName("helperBuildId")]
     public string HelperBuildId { get; set; } = string.Empty;
 
@@ -134,6 +131,16 @@ internal sealed class PythonMetadataSummary
 
     [JsonPropertyName("npTdmsVersion")]
     public string NpTdmsVersion { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Data of a metadata-summary result. Lists stay null when the helper omits them, so the client
+/// can tell a missing list from an empty one.
+/// </summary>
+internal sealed class PythonMetadataSummary : PythonHelperFileIdentity
+{
+    [JsonPropertyName("metadataSchemaVersion")]
+    public string MetadataSchemaVersion { get; set; } = string.Empty;
 
     [JsonPropertyName("properties")]
     public Dictionary<string, PythonPropertyValue> Properties { get; set; } = null!;
@@ -265,28 +272,10 @@ internal sealed class PythonMetadataWarning
 /// <summary>
 /// Data of a quick-preview result. Lists stay null when the helper omits them.
 /// </summary>
-internal sealed class PythonQuickPreviewResult
+internal sealed class PythonQuickPreviewResult : PythonHelperFileIdentity
 {
     [JsonPropertyName("previewSchemaVersion")]
     public string PreviewSchemaVersion { get; set; } = string.Empty;
-
-    [JsonPropertyName("helperBuildId")]
-    public string HelperBuildId { get; set; } = string.Empty;
-
-    [JsonPropertyName("fileName")]
-    public string FileName { get; set; } = string.Empty;
-
-    [JsonPropertyName("fileSizeBytes")]
-    public long FileSizeBytes { get; set; }
-
-    [JsonPropertyName("lastWriteTimeUtc")]
-    public DateTimeOffset LastWriteTimeUtc { get; set; }
-
-    [JsonPropertyName("pythonVersion")]
-    public string PythonVersion { get; set; } = string.Empty;
-
-    [JsonPropertyName("npTdmsVersion")]
-    public string NpTdmsVersion { get; set; } = string.Empty;
 
     [JsonPropertyName("groupName")]
     public string GroupName { get; set; } = string.Empty;

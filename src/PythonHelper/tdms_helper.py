@@ -126,6 +126,20 @@ def scaling_info(channel):
     }
 
 
+def channel_fields(identity, parameters, tdms_data_type, channel_dtype, value_dtype, scaling):
+    """The fields quick-preview and write-csv share: file identity, names, types and scaling."""
+    return dict(
+        {"helperBuildId": HELPER_BUILD_ID},
+        **identity,
+        groupName=parameters.get("groupName"),
+        channelName=parameters.get("channelName"),
+        tdmsDataType=tdms_data_type,
+        channelNumpyDataType=channel_dtype,
+        valueNumpyDataType=value_dtype,
+        **scaling,
+    )
+
+
 def timestamp_ticks(seconds, second_fractions):
     """100 ns ticks since 1904-01-01 UTC, the fraction rounded down."""
     return seconds * TICKS_PER_SECOND + ((second_fractions * TICKS_PER_SECOND) >> 64)
@@ -291,14 +305,8 @@ def quick_preview(request, parameters):
     else:
         values = [float(value) if math.isfinite(value) else None for value in selected.astype(np.float64).tolist()]
     return dict(
-        {"previewSchemaVersion": PREVIEW_SCHEMA_VERSION, "helperBuildId": HELPER_BUILD_ID},
-        **identity,
-        groupName=parameters.get("groupName"),
-        channelName=channel.name,
-        tdmsDataType=tdms_data_type,
-        channelNumpyDataType=channel_dtype,
-        valueNumpyDataType=value_dtype,
-        **scaling,
+        {"previewSchemaVersion": PREVIEW_SCHEMA_VERSION},
+        **channel_fields(identity, parameters, tdms_data_type, channel_dtype, value_dtype, scaling),
         sampleCount=sample_count,
         requestedMaxPointCount=max_points,
         returnedPointCount=point_count,
@@ -448,14 +456,8 @@ def write_csv(request, parameters):
             raise
 
     return dict(
-        {"csvSchemaVersion": CSV_SCHEMA_VERSION, "helperBuildId": HELPER_BUILD_ID},
-        **identity,
-        groupName=parameters.get("groupName"),
-        channelName=channel.name,
-        tdmsDataType=tdms_data_type,
-        channelNumpyDataType=channel_dtype,
-        valueNumpyDataType=value_dtype,
-        **scaling,
+        {"csvSchemaVersion": CSV_SCHEMA_VERSION},
+        **channel_fields(identity, parameters, tdms_data_type, channel_dtype, value_dtype, scaling),
         sampleCount=sample_count,
         startIndex=start_index,
         requestedCount=count,

@@ -23,10 +23,11 @@ public sealed class PythonMetadataHelperTests : IDisposable
     [Fact]
     public async Task OpenTdms_ShowsGroupsChannelsCountsAndTypedProperties()
     {
-        var path = _files.WriteSampleFile();
+        var path = _files.WriteSampleFile("Messung_äöü.tdms");
 
         var (summary, fileInfo) = await OpenAsync(path);
 
+        Assert.Equal("Messung_äöü.tdms", summary.FileName);
         Assert.Equal(new FileInfo(path).Length, summary.FileSizeBytes);
         Assert.True(TdmsSourceFileIdentityValidator.IsUnchanged(path, summary.FileSizeBytes, summary.LastWriteTimeUtc));
         Assert.Equal(1, summary.GroupCount);

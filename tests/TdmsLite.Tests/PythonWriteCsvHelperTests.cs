@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 
@@ -92,16 +93,10 @@ public sealed class PythonWriteCsvHelperTests : IDisposable
         Assert.Empty(LeftoverTemporaryFiles());
 
         var request = new TdmsRawDataSliceRequest { FilePath = tdmsPath, GroupName = "Measurements", ChannelName = "Voltage", StartIndex = 1498, Count = 4 };
-        var csvWriteResult = new TdmsRawDataSliceCsvWriteResult
-        {
-            OutputPath = csv.OutputPath,
-            WrittenRowCount = csv.WrittenRowCount,
-            FileSizeBytes = csv.OutputFileSizeBytes,
-            CsvFormat = csv.CsvFormat,
-            TimeAxisKind = csv.TimeAxisKind,
-            StartTimestampUtc = csv.StartTimestampUtc,
-            EndTimestampUtc = csv.EndTimestampUtc
-        };
+        // MainForm's own conversion from the helper's result to the exporter's input.
+        var csvWriteResult = (TdmsRawDataSliceCsvWriteResult)typeof(MainForm)
+            .GetMethod("ConvertPythonCsvWriteResult", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [csv])!;
         var metadataPath = TdmsRawDataSliceMetadataJsonExporter.CreateMetadataOutputPath(csvPath);
         new TdmsRawDataSliceMetadataJsonExporter().WriteForCsv(metadataPath, fileInfo, request, csvWriteResult, "note");
 
