@@ -23,9 +23,9 @@ public sealed class TdmsDiagnosticReportTests : IDisposable
 
         var document = TdmsDiagnosticReportFactory.CreateBaseDocument(
             TdmsDiagnosticReportJsonExporter.AutomaticErrorTrigger, sourcePath, null);
-        TdmsDiagnosticMetadataBuilder.PopulateMetadataAndSelection(document, null, null, null);
+        TdmsDiagnosticMetadataBuilder.PopulateMetadataAndSelection(document, null!, null!, null!);
         document.LastOperation = TdmsDiagnosticLastOperationBuilder.CreateMetadataSummaryFailed();
-        document.Error = TdmsDiagnosticErrorBuilder.Create(failure, null);
+        document.Error = TdmsDiagnosticErrorBuilder.Create(failure, null!);
         document.FailureStage = "backend-processing";
         TdmsDiagnosticReportJsonExporter.MaskKnownLocalPaths(document, sourcePath);
         var outputPath = Path.Combine(_files.FolderPath, Path.GetFileName(TdmsDiagnosticReportJsonExporter.CreateAutomaticOutputPath(document)));
