@@ -107,8 +107,6 @@ def data_type_name(channel):
 def read_channel(channel, offset, length):
     try:
         return channel.read_data(offset, length)
-    except HelperError:
-        raise
     except Exception as exception:
         raise HelperError("TDMS_READ_FAILED", "Channel data could not be read: {0}".format(exception)) from exception
 

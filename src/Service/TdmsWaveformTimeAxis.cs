@@ -89,7 +89,8 @@ internal sealed class TdmsWaveformTimeAxis
     }
 
     /// <summary>
-    /// Floating-point and integer values count; Booleans and text do not.
+    /// Floating-point and integer values (as the metadata converter gives them) count; Booleans and
+    /// text do not.
     /// </summary>
     private static bool TryGetFiniteNumber(
         IReadOnlyDictionary<string, object> properties,
@@ -108,10 +109,7 @@ internal sealed class TdmsWaveformTimeAxis
             case double doubleValue:
                 value = doubleValue;
                 break;
-            case float singleValue:
-                value = singleValue;
-                break;
-            case long or ulong or int or uint or short or ushort or sbyte or byte:
+            case long or ulong:
                 value = Convert.ToDouble(rawValue, CultureInfo.InvariantCulture);
                 break;
             default:

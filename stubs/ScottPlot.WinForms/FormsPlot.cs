@@ -1,7 +1,8 @@
 // Stand-in for the ScottPlot.WinForms control package, which the NuGet registry here does not
 // serve. It is a plain UserControl over the real ScottPlot package: it holds a Plot, renders it
 // at the control's size on every paint, so Plot.GetCoordinates maps this control's mouse pixels,
-// and offers the members of ScottPlot.IPlotControl. It has no context menu.
+// and offers the members of ScottPlot.IPlotControl. It has no context menu and leaves the cursor
+// alone, since the program turns its built-in mouse input off.
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -48,14 +49,6 @@ public class FormsPlot : UserControl, IPlotControl
 
     public void SetCursor(ScottPlot.Cursor cursor)
     {
-        Cursor = cursor switch
-        {
-            ScottPlot.Cursor.Hand => Cursors.Hand,
-            ScottPlot.Cursor.SizeAll => Cursors.SizeAll,
-            ScottPlot.Cursor.SizeNorthSouth => Cursors.SizeNS,
-            ScottPlot.Cursor.SizeWestEast => Cursors.SizeWE,
-            _ => Cursors.Default
-        };
     }
 
     public void ShowContextMenu(Pixel position)
