@@ -2386,7 +2386,9 @@ namespace TdmsLite
             BeginPythonCsvWriteProgress(request.Count);
             // Created on the UI thread, so progress callbacks run there and may update controls.
             var progress = new Progress<PythonWriteCsvProgress>(UpdatePythonCsvWriteProgress);
-            // Stops any preview helper so it does not run beside the export.
+            // Stops any preview helper so it does not run beside the export; a preview stopped
+            // while loading is loaded again once the export ends.
+            bool reloadQuickPreview = _pythonQuickPreviewBusyCount > 0;
             CancelPythonQuickPreview();
             _isSelectingQuickPreviewRange = false;
             Stopwatch stopwatch = Stopwatch.StartNew();
@@ -2650,6 +2652,16 @@ namespace TdmsLite
                     // Deferred with BeginInvoke so Close runs after this method unwinds; the
                     // running flag is already false, so FormClosing lets it through.
                     BeginInvoke(new Action(Close));
+                }
+                else if (reloadQuickPreview)
+                {
+                    // The export's outcome stays in the details once the preview has loaded.
+                    string exportDetails = txtDetails.Text;
+                    await ShowPythonQuickPreviewAsync(channelInfo);
+                    if (ReferenceEquals(treeTdms.SelectedNode?.Tag, channelInfo))
+                    {
+                        txtDetails.Text = exportDetails;
+                    }
                 }
             }
         }
@@ -4033,6 +4045,8 @@ namespace TdmsLite
         private void ApplyCardStyle(Panel panel)
         {
             panel.BackColor = UiSurfaceColor;
+            // Keeps the docked child layout off the 1 pixel border drawn in the Paint handler.
+            panel.Padding = new Padding(1);
             panel.Paint += DrawCardBorder;
         }
 
