@@ -4038,6 +4038,8 @@ namespace TdmsLite
                 btnWriteFileMetadataJson,
                 "Exports a JSON metadata summary for the entire TDMS file. Raw sample data is not included.");
 
+            // Keeps the docked header layout off the divider drawn on the bottom pixel row.
+            pnlFileHeader.Padding = new Padding(0, 0, 0, 1);
             pnlFileHeader.Paint += DrawHeaderDivider;
             pnlUtilityBar.Paint += DrawUtilityDivider;
         }

@@ -49,14 +49,34 @@ public sealed class MainFormTests : IDisposable
         }
     }
 
+    /// <summary>
+    /// One UI thread with one message loop for every test here, as the program has; WinForms under
+    /// Mono posts every await's continuation to the first such thread.
+    /// </summary>
+    private static readonly Lazy<Control> UiThread = new(() =>
+    {
+        var invoker = new TaskCompletionSource<Control>();
+        var thread = new Thread(() =>
+        {
+            var control = new Control();
+            control.CreateControl();
+            invoker.SetResult(control);
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return invoker.Task.Result;
+    });
+
     private static void RunShown(Func<MainForm, Task> scenario)
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        var done = new TaskCompletionSource<bool>();
+        UiThread.Value.BeginInvoke(new Action(() =>
         {
             var form = new MainForm();
             form.Shown += async (_, _) =>
             {
+                Exception? failure = null;
                 try
                 {
                     await scenario(form);
@@ -67,23 +87,27 @@ public sealed class MainFormTests : IDisposable
                 }
 
                 form.Close();
+                if (failure is null)
+                {
+                    done.SetResult(true);
+                }
+                else
+                {
+                    done.SetException(failure);
+                }
             };
-            Application.Run(form);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "The window did not close.");
-        if (failure is not null)
-        {
-            throw new Xunit.Sdk.XunitException(failure.ToString());
-        }
+            form.Show();
+        }));
+        Assert.True(done.Task.Wait(TimeSpan.FromMinutes(2)), "The window did not close.");
     }
 
     [Fact]
-    public void CardPanels_LeaveTheirBorderUncovered()
+    public void PanelBorders_AreNotCoveredByTheirLayouts()
     {
         RunShown(form =>
         {
+            Panel header = Member<Panel>(form, "pnlFileHeader");
+            Assert.True(header.Controls[0].Bounds.Bottom < header.ClientSize.Height, "The header divider is covered.");
             foreach (string name in new[] { "pnlStructureCard", "pnlDetailsCard", "pnlPreviewCard", "pnlExportCard" })
             {
                 Panel card = Member<Panel>(form, name);
