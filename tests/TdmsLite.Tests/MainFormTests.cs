@@ -9,7 +9,7 @@ using Xunit;
 namespace TdmsLite.Tests;
 
 /// <summary>
-/// Runs MainForm in its own message loop, as the program does, and answers its dialogs the way a
+/// Runs MainForm in a message loop, as the program does, and answers its dialogs the way a
 /// user would; needs a display (the README's test command starts one with xvfb-run).
 /// </summary>
 public sealed class MainFormTests : IDisposable
