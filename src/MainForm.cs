@@ -28,11 +28,7 @@ namespace TdmsLite
         /// </summary>
         private const int ExcelMaxWorksheetRowCount = 1048576;
         private const int RawSliceCsvHeaderRowCount = 1;
-        /// <summary>
-        /// Equals ExcelMaxWorksheetRowCount minus RawSliceCsvHeaderRowCount; the three must be
-        /// changed together.
-        /// </summary>
-        private const int ExcelMaxVisibleCsvDataRowCount = 1048575;
+        private const int ExcelMaxVisibleCsvDataRowCount = ExcelMaxWorksheetRowCount - RawSliceCsvHeaderRowCount;
         /// <summary>
         /// Upper bound on the points the helper returns for one preview; it is also recorded in the
         /// diagnostic operations.
@@ -3242,7 +3238,7 @@ namespace TdmsLite
             {
                 TdmsDiagnosticReportDocument diagnosticDocument =
                     TdmsDiagnosticReportFactory.CreateBaseDocument(
-                        "userRequested",
+                        TdmsDiagnosticReportJsonExporter.UserRequestedTrigger,
                         _diagnosticSourceFilePath,
                         _loadedPythonMetadataSummary);
                 TdmsDiagnosticMetadataBuilder.PopulateMetadataAndSelection(
@@ -3330,7 +3326,7 @@ namespace TdmsLite
             {
                 TdmsDiagnosticReportDocument diagnosticDocument =
                     TdmsDiagnosticReportFactory.CreateBaseDocument(
-                        "automaticError",
+                        TdmsDiagnosticReportJsonExporter.AutomaticErrorTrigger,
                         _diagnosticSourceFilePath,
                         _loadedPythonMetadataSummary);
                 TdmsDiagnosticMetadataBuilder.PopulateMetadataAndSelection(

@@ -79,9 +79,9 @@ internal sealed class PythonWriteCsvHelperClient
     private const string ComplexDoubleNumpyDataType = "complex128";
     private const string DaqmxRawTdmsDataType = "DaqMxRawData";
     /// <summary>
-    /// Same text as DoubleNumpyDataType. DaqMxRawData channels are accepted only as float64 values.
+    /// DaqMxRawData channels are accepted only as float64 values.
     /// </summary>
-    private const string DaqmxScaledNumpyDataType = "float64";
+    private const string DaqmxScaledNumpyDataType = DoubleNumpyDataType;
 
     private readonly PythonHelperProcessRunner _processRunner = new();
 

@@ -62,14 +62,14 @@ internal static class TdmsDiagnosticReportFactory
         // missing or unreadable.
         var helperPath = Path.Combine(AppContext.BaseDirectory, "PythonHelper", "tdms_helper.py");
 
-        // Schema versions are fixed literals here, and NumpyVersion is always null.
+        // Schema versions are the ones the helper clients expect, and NumpyVersion is always null.
         return new TdmsDiagnosticBackendInfo
         {
-            ProtocolVersion = "0.1",
-            MetadataSchemaVersion = "1.0",
-            QuickPreviewSchemaVersion = "1.4",
-            CsvSchemaVersion = "1.5",
-            ProgressSchemaVersion = "1.0",
+            ProtocolVersion = PythonMetadataHelperClient.ProtocolVersion,
+            MetadataSchemaVersion = PythonMetadataHelperClient.ExpectedMetadataSchemaVersion,
+            QuickPreviewSchemaVersion = PythonQuickPreviewHelperClient.ExpectedPreviewSchemaVersion,
+            CsvSchemaVersion = PythonWriteCsvHelperClient.ExpectedCsvSchemaVersion,
+            ProgressSchemaVersion = PythonWriteCsvHelperClient.ExpectedProgressSchemaVersion,
             HelperSha256 = TryCalculateFileSha256(helperPath),
             HelperBuildId = metadataSummary?.HelperBuildId,
             PythonVersion = metadataSummary?.PythonVersion,
