@@ -1998,8 +1998,7 @@ namespace TdmsLite
 
             btnWriteRawSliceCsv.Enabled = isRangeValid
                 && supportsCsv
-                && !_isPythonCsvWriteRunning
-                ;
+                && !_isPythonCsvWriteRunning;
 
             if (_quickPreviewSelectionSpan is null)
             {
@@ -2849,10 +2848,10 @@ namespace TdmsLite
                 return false;
             }
 
-            string? directory2 = Path.GetDirectoryName(saveFileDialog.FileName);
-            if (!string.IsNullOrWhiteSpace(directory2))
+            string? selectedDirectory = Path.GetDirectoryName(saveFileDialog.FileName);
+            if (!string.IsNullOrWhiteSpace(selectedDirectory))
             {
-                _userFolderSettings.OutputDirectoryPath = directory2;
+                _userFolderSettings.OutputDirectoryPath = selectedDirectory;
                 TdmsUserFolderSettingsStore.Save(_userFolderSettings);
             }
 
@@ -2903,10 +2902,10 @@ namespace TdmsLite
                 return false;
             }
 
-            string? directory2 = Path.GetDirectoryName(saveFileDialog.FileName);
-            if (!string.IsNullOrWhiteSpace(directory2))
+            string? selectedDirectory = Path.GetDirectoryName(saveFileDialog.FileName);
+            if (!string.IsNullOrWhiteSpace(selectedDirectory))
             {
-                _userFolderSettings.OutputDirectoryPath = directory2;
+                _userFolderSettings.OutputDirectoryPath = selectedDirectory;
                 TdmsUserFolderSettingsStore.Save(_userFolderSettings);
             }
 
